@@ -190,8 +190,8 @@ namespace WpfApp1
             StreamC2 = c2;
             StreamC3 = c3;
             // The product is zero when any ratio or the residence time is zero, and then no rates
-            // are computed. Flow rates keep their earlier values, which are NaN before the first
-            // calculation.
+            // are computed: all of them become NaN, so that Start_button refuses the job instead
+            // of running it at rates left from an earlier calculation.
             if (StreamRatio1 * StreamRatio2 * StreamRatio3 * ResidenceTime != 0)
             {
                 // Dividing volume by residence time and scaling by 60 gives the total rate. For
@@ -208,6 +208,10 @@ namespace WpfApp1
                 // negative when their sum exceeds the net rate, and Start_button refuses to run in
                 // that case.
                 FlowRateSolvent = netFlowRate - FlowRateOne - FlowRateTwo - FlowRateThree;
+            }
+            else
+            {
+                NetFlowRate = FlowRateOne = FlowRateTwo = FlowRateThree = FlowRateSolvent = double.NaN;
             }
 
             PrintSetting();

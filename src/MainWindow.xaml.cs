@@ -86,10 +86,11 @@ namespace WpfApp1
             // before the check.
             Jobsettings.ForEach(f => f.UpdateFlowRate(StreamSettingOne.Concentration, StreamSettingTwo.Concentration, StreamSettingThree.Concentration, reactorVolume));
 
-            // Flow rate check
-            if (Jobsettings.Any(a => a.FlowRateSolvent < 0))
+            // Flow rate check: a negative or uncomputed (NaN) solvent rate, or no net rate, is
+            // refused.
+            if (Jobsettings.Any(a => !(a.FlowRateSolvent >= 0) || !(a.NetFlowRate > 0)))
             {
-                MessageBox.Show("FlowRate is negative");
+                MessageBox.Show("FlowRate is negative or not set");
                 return;
             }
 
@@ -136,10 +137,14 @@ namespace WpfApp1
 
         private void JobWorker()
         {
-            while (jobQueue.Count != 0 && !jobCancellationTokenSource.IsCancellationRequested)
+            // This run keeps its own token source and queue, so a Stop and a later Start's run
+            // never change what it reads, and its end never touches the later run.
+            var tokenSource = jobCancellationTokenSource;
+            var queue = jobQueue;
+            while (queue.Count != 0 && !tokenSource.IsCancellationRequested)
             {
-                // Take blocks if another thread has emptied the queue after the Count check.
-                var job = jobQueue.Take();
+                // Only this worker takes from its queue, so Take finds the job that Count saw.
+                var job = queue.Take();
 
                 // Update the flow rate of pump
                 streamOne.Rate = job.FlowRateOne;
@@ -162,13 +167,14 @@ namespace WpfApp1
 
                 // Run time in ms is steady-state volume / net rate * 60 * 1000. For example, 2000
                 // / 3000 * 60 * 1000 = 40000. Convert.ToInt32 rounds the result and throws when it
-                // is NaN or out of int range.
-                timerAgent = new Task(() => TimerWorker(Convert.ToInt32(job.SteadyStateVolume / job.NetFlowRate * 60 * 1000)), jobCancellationTokenSource.Token);
+                // is NaN or out of int range. The task takes no token: TimerWorker's Delay watches
+                // it, and Start on a task whose token is already cancelled would throw here.
+                timerAgent = new Task(() => TimerWorker(Convert.ToInt32(job.SteadyStateVolume / job.NetFlowRate * 60 * 1000)));
                 timerAgent.Start();
 
                 // Index 0 is cancellation and index 1 is the timer. Cancellation is listed first
                 // so it wins if both are signaled.
-                int signaled = WaitHandle.WaitAny(new WaitHandle[] { jobCancellationTokenSource.Token.WaitHandle, timerDone});
+                int signaled = WaitHandle.WaitAny(new WaitHandle[] { tokenSource.Token.WaitHandle, timerDone});
 
                 if (signaled == 0)
                 {
@@ -178,7 +184,7 @@ namespace WpfApp1
                 job.Status = "Waiting For Continue";
                 
                 // The pumps keep running while this waits for the operator's Continue checkbox.
-                signaled = WaitHandle.WaitAny(new WaitHandle[] { jobCancellationTokenSource.Token.WaitHandle, JobSetting.ToContinue});
+                signaled = WaitHandle.WaitAny(new WaitHandle[] { tokenSource.Token.WaitHandle, JobSetting.ToContinue});
                 
                 if (signaled == 0)
                 {
@@ -201,11 +207,13 @@ namespace WpfApp1
             Thread.Sleep(500);
 
             // The worker is not on the UI thread, so control changes go through the Dispatcher.
-            StartButton.Dispatcher.BeginInvoke(new Action(() => StartButton.IsEnabled = true));
+            // Start stays disabled when a later Start has begun another run meanwhile.
+            StartButton.Dispatcher.BeginInvoke(new Action(() => { if (jobCancellationTokenSource == tokenSource) StartButton.IsEnabled = true; }));
             JobSettingDatagrid.Dispatcher.BeginInvoke(new Action(() => JobSettingDatagrid.IsEnabled = true));
-            jobCancellationTokenSource?.Cancel();
-            // Starting with a fresh queue means leftover jobs are never run by the next Start.
-            jobQueue = new BlockingCollection<JobSetting>();
+            tokenSource.Cancel();
+            // Starting with a fresh queue means leftover jobs are never run by the next Start. A
+            // queue that Stop has already replaced, and a later Start may have filled, is kept.
+            Interlocked.CompareExchange(ref jobQueue, new BlockingCollection<JobSetting>(), queue);
         }
 
         private void TimerWorker(int time)
@@ -322,22 +330,35 @@ namespace WpfApp1
 
             public void Start()
             {
-                // No reply is read here; CheckStart reads it later.
-                comPort.WriteLine($"start\r");
+                // No reply is read here; CheckStart reads it later. Like the setters, a closed
+                // port is skipped.
+                if (comPort.IsOpen)
+                {
+                    comPort.WriteLine($"start\r");
+                }
 
             }
             public void CheckStart()
             {
-                pumpResponseStart = comPort.ReadExisting();
+                if (comPort.IsOpen)
+                {
+                    pumpResponseStart = comPort.ReadExisting();
+                }
             }
 
             public void Stop()
             {
-                comPort.WriteLine($"stop\r");
+                if (comPort.IsOpen)
+                {
+                    comPort.WriteLine($"stop\r");
+                }
             }
             public void CheckStop()
             {
-                pumpResponseStop = comPort.ReadExisting();
+                if (comPort.IsOpen)
+                {
+                    pumpResponseStop = comPort.ReadExisting();
+                }
             }
 
             public void CheckStatus()

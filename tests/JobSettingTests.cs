@@ -35,7 +35,10 @@ namespace WpfApp1.Tests
         [InlineData(0.1, 0)]
         public void ZeroRatioOrResidenceTimeSkipsTheCalculation(double ratio, double residenceTime)
         {
-            var job = new JobSetting() { StreamRatio1 = ratio, StreamRatio2 = 0.3, StreamRatio3 = 0.2, ResidenceTime = residenceTime };
+            var job = new JobSetting() { StreamRatio1 = 0.1, StreamRatio2 = 0.3, StreamRatio3 = 0.2, ResidenceTime = 10 };
+            job.UpdateFlowRate(1, 2, 4, 500);
+            job.StreamRatio1 = ratio;
+            job.ResidenceTime = residenceTime;
 
             job.UpdateFlowRate(1, 2, 4, 500);
 
