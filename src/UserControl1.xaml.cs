@@ -37,9 +37,9 @@ namespace WpfApp1
         public bool IsConcentrationReadOnly
         {
             get { return isConcentrationReadOnly; }
-            // C is the concentration TextBox. The field initializer never touches it, so the box
+            // The field initializer never touches ConcentrationTextbox, so the box
             // stays enabled until this setter runs, and in MainWindow the XAML sets it.
-            set { isConcentrationReadOnly = value; C.IsEnabled = !value; NotifyPropertyChanged(); }
+            set { isConcentrationReadOnly = value; ConcentrationTextbox.IsEnabled = !value; NotifyPropertyChanged(); }
         }
         public double Concentration
         {
