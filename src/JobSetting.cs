@@ -7,15 +7,15 @@ namespace WpfApp1
     public class JobSetting : INotifyPropertyChanged
     {
         private double reactorVolume;
-        private double StreamC1;
-        private double StreamC2;
-        private double StreamC3;
+        private double streamConcentration1;
+        private double streamConcentration2;
+        private double streamConcentration3;
         private int jobid;
         /// <summary>
         /// This counter is static and never reset, so IDs keep rising across every JobSetting
         /// created in the process.
         /// </summary>
-        private static int jobInQueueCnt = 0;
+        private static int jobCount = 0;
 
         /// <summary>
         /// One event is shared by every job. Each Set releases a single waiter and then resets. A
@@ -25,7 +25,7 @@ namespace WpfApp1
 
         public JobSetting()
         {
-            JobID = ++jobInQueueCnt;
+            JobID = ++jobCount;
         }
 
         public int JobID
@@ -186,9 +186,9 @@ namespace WpfApp1
         public void UpdateFlowRate(double c1, double c2, double c3, double v)
         {
             reactorVolume = v;
-            StreamC1 = c1;
-            StreamC2 = c2;
-            StreamC3 = c3;
+            streamConcentration1 = c1;
+            streamConcentration2 = c2;
+            streamConcentration3 = c3;
             // The product is zero when any ratio or the residence time is zero, and then no rates
             // are computed: all of them become NaN, so that Start_button refuses the job instead
             // of running it at rates left from an earlier calculation.
@@ -201,9 +201,9 @@ namespace WpfApp1
                 // Each stream rate is its ratio divided by its stock concentration, times the net
                 // rate. For example, ratio 0.1 at concentration 1 with a net rate of 3000 gives
                 // 300.
-                FlowRateOne = StreamRatio1 / StreamC1 * netFlowRate;
-                FlowRateTwo = StreamRatio2 / StreamC2 * netFlowRate;
-                FlowRateThree = StreamRatio3 / StreamC3 * netFlowRate;
+                FlowRateOne = StreamRatio1 / streamConcentration1 * netFlowRate;
+                FlowRateTwo = StreamRatio2 / streamConcentration2 * netFlowRate;
+                FlowRateThree = StreamRatio3 / streamConcentration3 * netFlowRate;
                 // Solvent makes up whatever the three streams leave of the net rate. It goes
                 // negative when their sum exceeds the net rate, and Start_button refuses to run in
                 // that case.
@@ -223,9 +223,9 @@ namespace WpfApp1
         {
             PrintLog.LogServer($"{JobID} => " +
                               $"#{ResidenceTime}/{reactorVolume}/60=>{NetFlowRate}(μL/min) : " +
-                              $"{StreamRatio1}/{StreamC1}=>{FlowRateOne}|" +
-                              $"{StreamRatio2}/{StreamC2}=>{FlowRateTwo}|" +
-                              $"{StreamRatio3}/{StreamC3}=>{FlowRateThree} " +
+                              $"{StreamRatio1}/{streamConcentration1}=>{FlowRateOne}|" +
+                              $"{StreamRatio2}/{streamConcentration2}=>{FlowRateTwo}|" +
+                              $"{StreamRatio3}/{streamConcentration3}=>{FlowRateThree} " +
                               $"#{FlowRateSolvent}#{SteadyStateVolume}#");
         }
     }
