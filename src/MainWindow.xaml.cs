@@ -59,10 +59,10 @@ namespace WpfApp1
             {
                 new Tuple<string, IRISDevice.Serial.VICIValco.ControllerType, int, int>("", IRISDevice.Serial.VICIValco.ControllerType.VICI, 6, 2)
             };
-            IRISDevice.Serial.VICIValco.ViciValves ValveView = new IRISDevice.Serial.VICIValco.ViciValves(settings, System.Configuration.ConfigurationManager.AppSettings["valvePort"]);
+            IRISDevice.Serial.VICIValco.ViciValves viciValves = new IRISDevice.Serial.VICIValco.ViciValves(settings, System.Configuration.ConfigurationManager.AppSettings["valvePort"]);
             // This selects the valve whose ID matches the empty ID given in settings.
-            var valve = ValveView.Devices.Where(w => string.IsNullOrEmpty(w.ValveID)).FirstOrDefault();
-            valvecontrol.SetValve(ValveView, (IRISDevice.Serial.VICIValco.VICIControl<IRISDevice.Serial.VICIValco.ValvePosition2>)valve);
+            var valve = viciValves.Devices.Where(w => string.IsNullOrEmpty(w.ValveID)).FirstOrDefault();
+            valvecontrol.SetValve(viciValves, (IRISDevice.Serial.VICIValco.VICIControl<IRISDevice.Serial.VICIValco.ValvePosition2>)valve);
 
             // This is a default example job shown at startup.
             Jobsettings.Add(new JobSetting() { StreamRatio1 = 0.1, StreamRatio2 = 0.3, StreamRatio3 = 0.2, ResidenceTime = 10, SteadyStateVolume = 2000 });

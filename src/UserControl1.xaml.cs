@@ -21,13 +21,13 @@ namespace WpfApp1
             }
         }
 
-        private string name = "Reagent Name";
+        private string reagentName = "Reagent Name";
         public string ReagentName
         {
-            get { return name; }
+            get { return reagentName; }
             set
             {
-                name = value;
+                reagentName = value;
                 NotifyPropertyChanged();
             }
         }
